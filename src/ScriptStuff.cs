@@ -15,6 +15,8 @@ namespace BetterProrecCSharp
 
         static void Main(string[] args)
         {
+            // Relative inputs resolve against the folder the tool was launched from.
+            string launchDir = Environment.CurrentDirectory;
 
             // Pin the working folder to the exe's folder so ffmpeg.csv, config.cfg and the
             // no-argument scan resolve there whatever folder the tool was launched from.
@@ -30,8 +32,8 @@ namespace BetterProrecCSharp
             //Will grab all valid videos in folder if no arguments are received
             if (arguments.Length < 2) 
             {
-                arguments = GetAllVideosInDir(Environment.CurrentDirectory);
-                if (arguments.Length == 0)
+                arguments = arguments.Concat(GetAllVideosInDir(Environment.CurrentDirectory)).ToArray();
+                if (arguments.Length == 1)
                 {
                     Console.WriteLine("No Videos Detected, Closing...");
                     Thread.Sleep(3000);
@@ -40,7 +42,7 @@ namespace BetterProrecCSharp
             }
             List<string> argumentList = new List<string>();
 
-            foreach (string argument in arguments)
+            foreach (string argument in arguments.Select(x => Path.Combine(launchDir, x)))
             {
                 // Folder arguments are expanded into the media files they contain, subfolders
                 // included.
@@ -93,8 +95,7 @@ namespace BetterProrecCSharp
                 {
                     ffmpegConfig config = settings.SearchConfigsByFormat(selectedFormat);
 
-                    // When files are passed in, index 0 is the exe, so 3 files show as 1/3, 2/3,
-                    // 3/3.
+                    // Index 0 is the exe, so 3 files show as 1/3, 2/3, 3/3.
                     Console.Title = $"BetterProrec - {i}/{arguments.Length - 1}, {selectedFormat}, Working On: {Path.GetFileNameWithoutExtension(arguments[i])}";
                     ffmpegMain(arguments[i], $"{Path.GetFileNameWithoutExtension(arguments[i])}.{config.Extension}", $"{config.Argument}", settings.DeleteAfterRun);
                 }
@@ -166,6 +167,13 @@ namespace BetterProrecCSharp
 
             if (deleteOGAfter)
             {
+                // The original is kept when ffmpeg failed, or when another file already holds the
+                // result's name, as the result could not take its place.
+                string target = $"{Directory.GetParent(input)?.ToString()}\\{output}";
+                if (ffmpeg.ExitCode != 0 || (File.Exists(target) && !string.Equals(Path.GetFileName(input), output, StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw new Exception($"Could Not Convert {input}, Original Kept");
+                }
                 try//send to recycle bin
                 {
                     FileSystem.DeleteFile(input, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin); 
@@ -177,8 +185,8 @@ namespace BetterProrecCSharp
                 }
 
                 // This runs only after the original is gone, so an output with the same name and
-                // extension can take its place; File.Move throws if the target already exists.
-                File.Move(outputFile, $"{Directory.GetParent(input)?.ToString()}\\{output}");//move the output to the same dir as input
+                // extension can take its place.
+                File.Move(outputFile, target);//move the output to the same dir as input
             }
             else
             {
@@ -188,6 +196,7 @@ namespace BetterProrecCSharp
                 Directory.CreateDirectory(saveDir);
                 File.Move(outputFile, $"{saveDir}\\{Path.GetFileName(output)}");//moves output to a folder same as input called converted
             }
+            ffmpeg.Dispose();
         }
     }
     /// <summary>
@@ -244,10 +253,10 @@ namespace BetterProrecCSharp
                     }
                 }
 
-                // Formats and arguments must pair up one to one, or the tool exits.
-                if (Formats.Length != Arguments.Length)
+                // Formats, arguments and extensions must pair up one to one, or the tool exits.
+                if (Formats.Length != Arguments.Length || Arguments.Length != Extensions.Length)
                 {
-                    Console.WriteLine("Formats Length Does Not Equal Arguments Length");
+                    Console.WriteLine("Formats Length Does Not Equal Arguments Or Extensions Length");
                     UseDefaults();
                     return;
                 }

@@ -128,6 +128,15 @@ public class ProgramTests : IDisposable
         Assert.Equal("h264", Codec(Path.Combine(In, "other.mp4")));
         Assert.Equal("h264", Codec(same));
         Assert.False(Directory.Exists(Path.Combine(In, "converted")));
+
+        var broken = Path.Combine(In, "broken.mp4");
+        File.WriteAllText(broken, "not media");
+        Assert.NotEqual(0, Run("h264\n", broken).Exit);
+        Assert.Equal("not media", File.ReadAllText(broken));
+
+        var taken = Media(Path.Combine(In, "other.mov"));
+        Assert.NotEqual(0, Run("h264\n", taken).Exit);
+        Assert.True(File.Exists(taken));
     }
 
     [Fact]
@@ -144,7 +153,7 @@ public class ProgramTests : IDisposable
         File.WriteAllText(csv, "copy,-c copy,mkv,flac\n");
         (exit, output) = Run("copy\n", clip);
         Assert.Equal(0, exit);
-        Assert.Contains("Formats Length Does Not Equal Arguments Length", output);
+        Assert.Contains("Formats Length Does Not Equal Arguments Or Extensions Length", output);
 
         foreach (var missing in new[] { "ffmpeg.csv", "config.cfg" })
         {
