@@ -227,29 +227,29 @@ namespace BetterProrecCSharp
         public Settings()
         {
             // Both files must exist; otherwise the tool prints a message and exits.
-            string ffmpegConfig = $"{Environment.CurrentDirectory}\\ffmpeg.csv";
-            string hotherstuff = $"{Environment.CurrentDirectory}\\config.cfg";
+            string presetsPath = $"{Environment.CurrentDirectory}\\ffmpeg.csv";
+            string configPath = $"{Environment.CurrentDirectory}\\config.cfg";
 
-            if (File.Exists(ffmpegConfig) && File.Exists(hotherstuff))
+            if (File.Exists(presetsPath) && File.Exists(configPath))
             {
-                RawText = File.ReadAllText(ffmpegConfig);
-                RawTextArr = File.ReadAllLines(ffmpegConfig);
+                RawText = File.ReadAllText(presetsPath);
+                RawTextArr = File.ReadAllLines(presetsPath);
                 
                 Formats = GetFormats(RawTextArr);
                 Arguments = GetArguments(RawTextArr);
                 Extensions = GetExtensions(RawTextArr);
 
-                foreach (var thing in File.ReadAllLines(hotherstuff))
+                foreach (var line in File.ReadAllLines(configPath))
                 {
-                    if (thing.Contains("DeleteAfterRun"))
+                    if (line.Contains("DeleteAfterRun"))
                     {
                         // Uses the text between the first and second '='; Convert.ToBoolean
                         // accepts "true"/"false" in any case and throws on anything else.
-                        DeleteAfterRun = Convert.ToBoolean(thing.Split('=')[1]);
+                        DeleteAfterRun = Convert.ToBoolean(line.Split('=')[1]);
                     } 
-                    else if (thing.Contains("ffmpegPath"))
+                    else if (line.Contains("ffmpegPath"))
                     {
-                        ffmpegPath = thing.Split('=')[1];
+                        ffmpegPath = line.Split('=')[1];
                     }
                 }
 
@@ -257,7 +257,7 @@ namespace BetterProrecCSharp
                 if (Formats.Length != Arguments.Length || Arguments.Length != Extensions.Length)
                 {
                     Console.WriteLine("Formats Length Does Not Equal Arguments Or Extensions Length");
-                    UseDefaults();
+                    PauseAndExit();
                     return;
                 }
 
@@ -271,7 +271,7 @@ namespace BetterProrecCSharp
             else
             {
                 Console.WriteLine("Config Not Found");
-                UseDefaults();
+                PauseAndExit();
             }
         }
 
@@ -325,7 +325,7 @@ namespace BetterProrecCSharp
         /// <summary>
         /// Exits with code 0 after a 3 second pause; nothing after the call runs.
         /// </summary>
-        void UseDefaults()
+        void PauseAndExit()
         {
             Thread.Sleep(3000);
             Environment.Exit(0);
