@@ -27,7 +27,7 @@ namespace BetterProrecCSharp
             // in; that path stays in the list, which is why .exe entries are skipped further down.
             string[] arguments = Environment.GetCommandLineArgs();
             settings = new Settings();
-            Console.Title = $"BetterProrec - Waiting";
+            Console.Title = "BetterProrec - Waiting";
 
             //Will grab all valid videos in folder if no arguments are received
             if (arguments.Length < 2) 
@@ -67,7 +67,7 @@ namespace BetterProrecCSharp
                 Console.ForegroundColor = ConsoleColor.DarkGray;
                 Console.Write("\n[ ");
                 Console.ForegroundColor = ConsoleColor.Cyan;
-                settings.Formats.ToList().ForEach(x => { Console.Write($"{x}" + " "); });
+                settings.Formats.ToList().ForEach(x => { Console.Write($"{x} "); });
                 Console.ForegroundColor = ConsoleColor.DarkGray;
                 Console.Write("]");
                 Console.ForegroundColor = ConsoleColor.Cyan;
@@ -75,7 +75,7 @@ namespace BetterProrecCSharp
                 Console.ForegroundColor = ConsoleColor.White;
                 selectedFormat = Console.ReadLine();
                 // Exact, case-sensitive match against the preset names from the csv.
-                if (settings.Formats.ToList().Any(x => selectedFormat == x))
+                if (settings.Formats.Any(x => selectedFormat == x))
                 {
                     break;
                 }
@@ -97,7 +97,7 @@ namespace BetterProrecCSharp
 
                     // Index 0 is the exe, so 3 files show as 1/3, 2/3, 3/3.
                     Console.Title = $"BetterProrec - {i}/{arguments.Length - 1}, {selectedFormat}, Working On: {Path.GetFileNameWithoutExtension(arguments[i])}";
-                    ffmpegMain(arguments[i], $"{Path.GetFileNameWithoutExtension(arguments[i])}.{config.Extension}", $"{config.Argument}", settings.DeleteAfterRun);
+                    ffmpegMain(arguments[i], $"{Path.GetFileNameWithoutExtension(arguments[i])}.{config.Extension}", config.Argument, settings.DeleteAfterRun);
                 }
             }
             Console.Title = "BetterProrec - Complete";
@@ -133,7 +133,7 @@ namespace BetterProrecCSharp
             List<string> outputList = new List<string>();//output array, made as a list as we need to append dynamically
             foreach (string file in Directory.GetFiles(Dir, "*", System.IO.SearchOption.AllDirectories))//this just gets all sub folders also
             {
-                if (fileExtentions.ToList().Any(x => file.EndsWith(x))) { outputList.Add(file); }//only adds valid files
+                if (fileExtentions.Any(x => file.EndsWith(x))) { outputList.Add(file); }//only adds valid files
             }
             return outputList.ToArray();
         }
@@ -169,7 +169,7 @@ namespace BetterProrecCSharp
             {
                 // The original is kept when ffmpeg failed, or when another file already holds the
                 // result's name, as the result could not take its place.
-                string target = $"{Directory.GetParent(input)?.ToString()}\\{output}";
+                string target = $"{Directory.GetParent(input)}\\{output}";
                 if (ffmpeg.ExitCode != 0 || (File.Exists(target) && !string.Equals(Path.GetFileName(input), output, StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new Exception($"Could Not Convert {input}, Original Kept");
